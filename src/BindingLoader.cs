@@ -13,7 +13,9 @@ public static class BindingLoader
     public static readonly List<BindingDefinition> Bindings = new()
     {
         Fragility.Create(),
-        Comboed.Create()
+        Comboed.Create(),
+        Butterfingers.Create(),
+        FragilityAwful.Create()
     };
 
     public static void RegisterBindings()

@@ -1,7 +1,6 @@
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.SceneManagement;
 using MelvoTec.MonoBehaviours;
 using System;
@@ -21,7 +20,7 @@ namespace MelvoTec
     [BepInPlugin("com.MelvoTec", "MelvoTec", "1.3.0")]
     [BepInDependency("com.cicismods.trinketandbindingframework", BepInDependency.DependencyFlags.SoftDependency)]
 
-    public class NefariousPlugin : BaseUnityPlugin
+    public partial class NefariousPlugin : BaseUnityPlugin
     {
         // Config Settings
         public static bool HasTrinketFramework => Chainloader.PluginInfos.ContainsKey("com.cicismods.trinketandbindingframework");
@@ -141,6 +140,7 @@ namespace MelvoTec
             GameObject combinationManager = new GameObject("RamboCombinationManager");
             DontDestroyOnLoad(combinationManager);
             combinationManager.AddComponent<CombinationManager>();
+            SceneManager.sceneLoaded += OnSceneLoad;
         }
 
         private void OnSceneLoad(Scene scene, LoadSceneMode mode)

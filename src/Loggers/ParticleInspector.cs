@@ -233,7 +233,7 @@ public static class ParticleInspector
     /// <summary>
     /// Builds a slash path from the scene root down to t, e.g. "Root/Effects/Sparks".
     /// </summary>
-    static string GetPath(Transform t)
+    internal static string GetPath(Transform t)
     {
         string path = t.name;
 

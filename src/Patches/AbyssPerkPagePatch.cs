@@ -1,6 +1,5 @@
 using HarmonyLib;
 using MelvoTec;
-using Steamworks;
 using UnityEngine;
 
 namespace MelvoTec.Patches

@@ -6,7 +6,6 @@ using HarmonyLib;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
-using MelvoTec.Utility;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 using UnityEngine;
@@ -36,7 +35,7 @@ namespace MelvoTec.Perks.Combinations
             Perk newPerk = ScriptableObject.CreateInstance<Perk>();
 
             newPerk.title = "Augmented Armory";
-            newPerk.id = $"{NefariousMod.ModID}_rambo_perk";
+            newPerk.id = $"{NefariousPlugin.ModTag}_rambo_perk";
             // The two modes are exclusive: with ammo addition on, magazines grow; with it off,
             // shots may be refunded. The {{rambo_chance%}} placeholder names the same value in
             // both texts.
@@ -58,7 +57,7 @@ namespace MelvoTec.Perks.Combinations
             // in step.
             newPerk.buff = new BuffContainer
             {
-                id = $"{NefariousMod.ModID}_rambo_animspeed_buff",
+                id = $"{NefariousPlugin.ModTag}_rambo_animspeed_buff",
                 loseOverTime = false,
                 loseRate = 0f,
                 buffTime = 1f,
@@ -141,7 +140,7 @@ namespace MelvoTec.Perks.Combinations
                 }
 
                 ENT_Player playerReference = ENT_Player.GetPlayer();
-                Perk ourReference = playerReference?.GetPerk($"{NefariousMod.ModID}_rambo_perk");
+                Perk ourReference = playerReference?.GetPerk($"{NefariousPlugin.ModTag}_rambo_perk");
 
                 float stackMultiplier = ourReference == null
                     ? 1f
@@ -190,7 +189,7 @@ namespace MelvoTec.Perks.Combinations
                 if (player == null || player.curBuffs == null)
                     return;
 
-                BuffContainer buff = player.curBuffs.GetBuffContainer($"{NefariousMod.ModID}_rambo_animspeed_buff");
+                BuffContainer buff = player.curBuffs.GetBuffContainer($"{NefariousPlugin.ModTag}_rambo_animspeed_buff");
 
                 if (buff == null)
                     return;
@@ -253,7 +252,7 @@ namespace MelvoTec.Perks.Combinations
 
                 Debug.Log("Checking weapon " + __instance.item.prefabName);
 
-                if (player == null || !player.HasPerk($"{NefariousMod.ModID}_rambo_perk"))
+                if (player == null || !player.HasPerk($"{NefariousPlugin.ModTag}_rambo_perk"))
                     return;
 
                 // Only the first Use after a StopUse records settings. Later calls would otherwise
@@ -310,7 +309,7 @@ namespace MelvoTec.Perks.Combinations
 
                 ENT_Player player = __instance.hand.GetPlayer();
 
-                if (player == null || !player.HasPerk($"{NefariousMod.ModID}_rambo_perk"))
+                if (player == null || !player.HasPerk($"{NefariousPlugin.ModTag}_rambo_perk"))
                     return;
 
                 // Rounds up: a 12-round magazine with baseChance 0.2 becomes ceil(14.4) = 15.
@@ -334,7 +333,7 @@ namespace MelvoTec.Perks.Combinations
                     return true;
 
                 ENT_Player player = __instance.hand.GetPlayer();
-                if (player == null || !player.HasPerk($"{NefariousMod.ModID}_rambo_perk"))
+                if (player == null || !player.HasPerk($"{NefariousPlugin.ModTag}_rambo_perk"))
                     return true;
 
                 if (!__instance.useAmmo || !__instance.canReload)
@@ -411,7 +410,7 @@ namespace MelvoTec.Perks.Combinations
                 if (after <= 0)
                     return;
 
-                if (!player.HasPerk($"{NefariousMod.ModID}_rambo_perk"))
+                if (!player.HasPerk($"{NefariousPlugin.ModTag}_rambo_perk"))
                     return;
 
                 float effectiveChance = baseChance;
@@ -463,7 +462,7 @@ namespace MelvoTec.Perks.Combinations
 
                 ENT_Player player = __instance.hand.GetPlayer();
 
-                if (player == null || !player.HasPerk($"{NefariousMod.ModID}_rambo_perk"))
+                if (player == null || !player.HasPerk($"{NefariousPlugin.ModTag}_rambo_perk"))
                     return;
 
                 // The flag lives in the item's data strings, so the refill to the enlarged
@@ -494,7 +493,7 @@ namespace MelvoTec.Perks.Combinations
             private Perk perk;
             private ENT_Player player;
             private float playerCheckTimer;
-            private const string CounterBuffID = $"{NefariousMod.ModID}_rambo_counterbuff_buff";
+            private const string CounterBuffID = $"{NefariousPlugin.ModTag}_rambo_counterbuff_buff";
             private const string HeavyPerkID = "Perk_Item_Heavy";
 
             public override void Initialize(Perk p, bool firstTime)

@@ -1,10 +1,8 @@
-using Articy.World_Of_Keep.GlobalVariables;
 using HarmonyLib;
 using MonoMod.Utils;
 using MelvoTec.Functions;
 using MelvoTec.Perks.Modules;
 using System;
-using System.CodeDom;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
@@ -84,14 +82,14 @@ namespace MelvoTec.Perks.Combinations
                 PerkDefinition.FetchVanillaPerkAssets("Perk_U_T1_EmployeeMotivator", perk);
             };
 
-            // The combo needs Unstoppable Conviction and cannot be taken alongside either
-            // forbidden perk.
+            // The combo needs Unstoppable Conviction in its first slot and Rabbit DNA or Pulse
+            // Bladder in its second.
             instance = new ComboDefinition(
                 perk: perk,
-                requiredPerkIds: [
+                firstSlotPerks: [
                     "Perk_U_T3_UnstoppableConviction"
                 ],
-                forbiddenPerkIds: [
+                secondSlotPerks: [
                     "Perk_RabbitDNA",
                     "Perk_U_T2_PulseBladder",
                 ]

@@ -31,7 +31,7 @@ namespace MelvoTec.Perks.Debuffs
             Perk newPerk = ScriptableObject.CreateInstance<Perk>();
 
             newPerk.title = "Peripheral Whiplash";
-            newPerk.id = $"{NefariousMod.ModID}_peripheralwhiplash_debuff";
+            newPerk.id = $"{NefariousPlugin.ModTag}_peripheralwhiplash_debuff";
             // Doubled braces escape the interpolated string, leaving {key%} placeholders. Each key
             // must match a case in WhiplashDescriptionModule.GetStatBuff.
             newPerk.description = $"Reeling from partial unprotected exposure to a periphery, your sense of time and space is ruined.\r\nReduces maximum stamina, climbing, walking and jumping speed by {{whiplash_generaldebuff%}}%.\r\nIncreases gravity by {{whiplash_gravity%}}%.\r\nThe Mass moves {{whiplash_massbuff%}}% faster.";
@@ -67,7 +67,7 @@ namespace MelvoTec.Perks.Debuffs
             // frame with the resisted ones.
             newPerk.buff = new BuffContainer()
             {
-                id = $"{NefariousMod.ModID}_peripheralwhiplash_buff",
+                id = $"{NefariousPlugin.ModTag}_peripheralwhiplash_buff",
                 loseOverTime = false,
                 loseRate = 0,
                 buffTime = 1f,
@@ -151,7 +151,7 @@ namespace MelvoTec.Perks.Debuffs
                 if (player.HasPerk("Perk_U_T3_PeripheralBinding"))
                     reduction += 0.25f;
 
-                if (player.HasPerk($"{NefariousMod.ModID}_peripheraldosing_perk"))
+                if (player.HasPerk($"{NefariousPlugin.ModTag}_peripheraldosing_perk"))
                     reduction += 0.1f;
 
                 return 1f - reduction;
@@ -288,7 +288,7 @@ namespace MelvoTec.Perks.Debuffs
                 if (player.HasPerk("Perk_U_T3_PeripheralBinding"))
                     reduction += 0.25f;
 
-                if (player.HasPerk($"{NefariousMod.ModID}_peripheraldosing_perk"))
+                if (player.HasPerk($"{NefariousPlugin.ModTag}_peripheraldosing_perk"))
                     reduction += 0.1f;
 
                 return 1f - reduction;

@@ -3,10 +3,8 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using System.Collections.Generic;
 using UnityEngine;
-using static MelvoTec.Functions.PerkFunctions;
 using static MelvoTec.Functions.UtilFunctions;
 using UnityEngine.Audio;
-using static MelvoTec.Functions.BuffFunctions;
 
 namespace MelvoTec.Perks.Experimentals
 {

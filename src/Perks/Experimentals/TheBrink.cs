@@ -2,7 +2,6 @@ using BepInEx;
 using HarmonyLib;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 using static ENT_Player;
 using System;
 using System.Collections.Generic;
@@ -38,7 +37,7 @@ namespace MelvoTec.Perks.Experimentals
             PerkScriptableObject.useBuff = false;
             PerkScriptableObject.spawnInEndless = false;
             
-            PerkDefinition.FetchVanillaPerkAssets(assetKey: "Perk_U_TX_TeleporterMalfunction", targetPerk: PerkScriptableObject);
+            PerkDefinition.FetchVanillaPerkAssets(perkID: "Perk_U_TX_TeleporterMalfunction", perk: PerkScriptableObject);
 
 	        // The pool starts empty and is filled in Initialize. The cooldown is read from the
 	        // config once, when the definition is created.

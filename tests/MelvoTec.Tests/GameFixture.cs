@@ -70,6 +70,7 @@ public abstract class GameTest
         Player.dead = false;
         Player.health = Player.maxHealth;
         Player.extraJumps = 0;
+        Player.maxFallDistance = 8f;
         Player.transform.position = Vector3.zero;
         SetPrivate(Player, "vel", Vector3.zero);
         foreach (ENT_Player.Hand hand in Player.hands) hand.gripStrength = Player.baseGripStrength;

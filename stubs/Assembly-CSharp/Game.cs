@@ -104,16 +104,16 @@ public class CL_GameManager : MonoBehaviour
 
     public float GetPlayerCorrectedHeight() => localPlayer.transform.position.y;
 
-    /// <summary>A revival by disk: the player is brought back and the save loaded.</summary>
-    public void ReviveFromDisk(CL_SaveManager.SaveState save)
+    /// <summary>A revival (by disk with a disk save): the player is brought back and the save loaded.</summary>
+    public void Revive(CL_SaveManager.SaveState save)
     {
         reviving = true;
         localPlayer.dead = false;
         localPlayer.health = localPlayer.maxHealth;
-        StartCoroutine(Revive(save));
+        StartCoroutine(LoadForRevival(save));
     }
 
-    private IEnumerator Revive(CL_SaveManager.SaveState save)
+    private IEnumerator LoadForRevival(CL_SaveManager.SaveState save)
     {
         yield return save.LoadSave();
         reviving = false;

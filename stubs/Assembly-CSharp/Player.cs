@@ -293,9 +293,13 @@ public class ENT_Player : GameEntity
         }).ToList()
     };
 
-    /// <summary>Restores perks (modules load their data before they initialise) and the inventory.</summary>
+    /// <summary>
+    /// Restores the inventory (into the bag as it is now) and the perks, whose modules load their
+    /// data before they initialise.
+    /// </summary>
     public void LoadSaveData(SaveData data)
     {
+        Inventory.instance.Restore(data);
         foreach (Perk perk in perks.ToList()) RemovePerk(perk, true);
         WKAssetDatabase database = CL_AssetManager.GetFullCombinedAssetDatabase();
         foreach (PerkSaveData saved in data.perks)
@@ -313,7 +317,6 @@ public class ENT_Player : GameEntity
                 owned.modules[i].Initialize(owned, false);
             }
         }
-        Inventory.instance.Restore(data);
     }
 }
 

@@ -128,6 +128,7 @@ public class HandItem_BlinkEye : HandItem
 
     protected override void Update()
     {
+        base.Update();
         if (used) holdTime += Time.deltaTime;
     }
 

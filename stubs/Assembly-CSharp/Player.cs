@@ -157,11 +157,7 @@ public class ENT_Player : GameEntity
         Perk owned = GetPerk(perk.id);
         if (owned == null)
         {
-            owned = Instantiate(perk);
-            owned.player = this;
-            owned.stackAmount = amount;
-            perks.Add(owned);
-            if (owned.useBuff && owned.buff != null) curBuffs.AddBuff(owned.buff);
+            owned = Own(perk, amount);
             foreach (PerkModule module in owned.modules) module.Initialize(owned, true);
         }
         else
@@ -171,6 +167,17 @@ public class ENT_Player : GameEntity
         }
         foreach (PerkModule module in owned.modules) module.AddModule(amount, true);
         if (!silent) Debug.Log($"[Game] Perk taken: {owned.title} x{owned.stackAmount}");
+    }
+
+    /// <summary>A copy of the asset that this player owns, with its buff applied.</summary>
+    private Perk Own(Perk asset, int stacks)
+    {
+        Perk owned = Instantiate(asset);
+        owned.player = this;
+        owned.stackAmount = stacks;
+        perks.Add(owned);
+        if (owned.useBuff && owned.buff != null) curBuffs.AddBuff(owned.buff);
+        return owned;
     }
 
     /// <summary>Takes one stack away, or the whole perk when it is the last stack or removeAll is set.</summary>
@@ -306,11 +313,7 @@ public class ENT_Player : GameEntity
         {
             Perk asset = database.perkAssets.FirstOrDefault(p => p.id == saved.id);
             if (asset == null) continue;
-            Perk owned = Instantiate(asset);
-            owned.player = this;
-            owned.stackAmount = saved.stackAmount;
-            perks.Add(owned);
-            if (owned.useBuff && owned.buff != null) curBuffs.AddBuff(owned.buff);
+            Perk owned = Own(asset, saved.stackAmount);
             for (int i = 0; i < owned.modules.Count; i++)
             {
                 if (i < saved.modules.Count) owned.modules[i].LoadSaveData(saved.modules[i]);

@@ -79,8 +79,8 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
 
         /// <summary>
-        /// Stand-in for the loader's start: loads the plugin types in order, skipping a plugin whose
-        /// hard dependency is not loaded, each on a new game object with its Awake run.
+        /// Stand-in for the loader's start: loads the plugin types in order, each on a new game
+        /// object with its Awake run.
         /// </summary>
         public static void LoadPlugins(params Type[] pluginTypes)
         {
@@ -88,14 +88,6 @@ namespace BepInEx.Bootstrap
             {
                 BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
                 if (metadata == null || PluginInfos.ContainsKey(metadata.GUID)) continue;
-                var missing = type.GetCustomAttributes<BepInDependency>()
-                    .Where(d => d.Flags.HasFlag(BepInDependency.DependencyFlags.HardDependency) && !PluginInfos.ContainsKey(d.DependencyGUID))
-                    .ToList();
-                if (missing.Count > 0)
-                {
-                    Debug.LogError($"[Chainloader] {metadata.Name} skipped: missing {string.Join(", ", missing.Select(d => d.DependencyGUID))}");
-                    continue;
-                }
                 var info = new PluginInfo { Metadata = metadata };
                 PluginInfos[metadata.GUID] = info;
                 var host = new GameObject(metadata.GUID);

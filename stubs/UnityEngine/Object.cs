@@ -114,7 +114,6 @@ namespace UnityEngine
         private bool activeSelf = true;
 
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object") { }
 
@@ -151,8 +150,6 @@ namespace UnityEngine
             foreach (Transform child in transform.children) result.AddRange(child.gameObject.GetComponentsInChildren<T>(includeInactive));
             return result.ToArray();
         }
-
-        public override string name { get => base.name; set => base.name = value; }
     }
 
     public class Component : Object

@@ -91,6 +91,7 @@ public class PluginTests : GameTest
         var context = new AssemblyLoadContext("without-framework");
         context.Resolving += (c, name) => File.Exists(Path.Combine(dir, name.Name + ".dll")) ? c.LoadFromAssemblyPath(Path.Combine(dir, name.Name + ".dll")) : null;
         Assembly Load(string name) => context.LoadFromAssemblyPath(Path.Combine(dir, name + ".dll"));
+        Load("UnityEngine");
         Assembly loader = Load("BepInEx"), mod = Load("MelvoTec"), game = Load("Assembly-CSharp"), framework = Load("TrinketAndBindingFramework");
 
         string cfg = Path.Combine(Paths.ConfigPath, "com.MelvoTec.cfg");

@@ -10,16 +10,17 @@ using UnityEngine;
 
 internal static class GameData
 {
-    private static IEnumerable<string[]> Lines(string kind)
+    private static readonly Lazy<List<string[]>> entries = new(() =>
     {
         using var reader = new StreamReader(typeof(GameData).Assembly.GetManifestResourceStream("GameData.txt"));
         return reader.ReadToEnd().Split('\n')
             .Select(l => l.Trim())
             .Where(l => l.Length > 0 && !l.StartsWith("#"))
             .Select(l => l.Split('|'))
-            .Where(f => f[0] == kind)
             .ToList();
-    }
+    });
+
+    private static IEnumerable<string[]> Lines(string kind) => entries.Value.Where(f => f[0] == kind);
 
     private static GameObject Prefab(string name, params Type[] components)
     {

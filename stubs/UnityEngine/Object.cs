@@ -54,15 +54,11 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object
         {
             var map = new Dictionary<Object, Object>();
-            if (original is Component component)
-            {
-                var copy = (GameObject)Engine.CopyGameObject(component.gameObject, map);
-                Engine.RemapReferences(map);
-                return (T)map[component];
-            }
-            var result = original is GameObject go ? Engine.CopyGameObject(go, map) : Engine.CopyFields(original, map);
+            if (original is Component component) Engine.CopyGameObject(component.gameObject, map);
+            else if (original is GameObject go) Engine.CopyGameObject(go, map);
+            else Engine.CopyFields(original, map);
             Engine.RemapReferences(map);
-            return (T)result;
+            return (T)map[original];
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object

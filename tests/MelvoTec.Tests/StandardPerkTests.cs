@@ -98,6 +98,25 @@ public class StandardPerkTests : GameTest
     }
 
     [Fact]
+    public void Job14_CatalyticMembraneTakesBindingsOnlyWithItsToggle()
+    {
+        Perk membrane = Asset("melvotec_catalyticmembrane_perk");
+        Player.AddPerk(TrinketAndBindingFramework.TrinketRegistry.Bindings["melvotec_fragility_binding"].PerkFactory().Single(), 1, true);
+        Assert.False(membrane.CanSpawn());
+        Assert.Equal(3f, membrane.spawnSettings.GetEffectiveSpawnChance());
+
+        NefariousPlugin.CatalyticMembraneBindings.Value = true;
+        try
+        {
+            Assert.True(membrane.CanSpawn());
+        }
+        finally
+        {
+            NefariousPlugin.CatalyticMembraneBindings.Value = false;
+        }
+    }
+
+    [Fact]
     public void Job15_CachexicInstinctKeepsBuffsAtFullStrengthUntilTheyExpire()
     {
         Hold("item_pillbottle").Use();

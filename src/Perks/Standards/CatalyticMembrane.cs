@@ -85,7 +85,7 @@ public static class CatalyticMembrane
             // Skips the membrane itself, so it can never duplicate its own stacks.
             if (owned == null || owned.id == instance?.Perk.id) continue;
             var isTrinket = owned.perkType == Perk.PerkType.Equipment;
-            var isBinding = owned.perkType == Perk.PerkType.Upgrade;
+            var isBinding = owned.perkType == Perk.PerkType.binding;
             // Trinkets and bindings are only eligible when their config toggles are on.
             if (isTrinket && !NefariousPlugin.CatalyticMembraneTrinkets.Value) continue;
             if (isBinding && !NefariousPlugin.CatalyticMembraneBindings.Value) continue;
@@ -114,7 +114,7 @@ public static class CatalyticMembrane
         return player.perks
             .Where(perk => perk != null && perk.id != instance?.Perk.id 
                                         && perk.perkType != Perk.PerkType.Equipment 
-                                        && perk.perkType != Perk.PerkType.Upgrade)
+                                        && perk.perkType != Perk.PerkType.binding)
             .Sum(perk => perk.stackAmount);
     }
         

@@ -62,8 +62,9 @@ public static class PrimaryLoader
                 Streamlining.Create()
             };
             // With the dedicated perk page, standard and experimental perks are offered only on
-            // that page, so they stay out of the game's database.
-            bool inGameDatabase = !NefariousPlugin.DedicatedPerkPage.Value;
+            // that page: they stay in the game's database, so saves and lookups by id find them,
+            // but out of the game's own perk pools.
+            bool inGamePool = !NefariousPlugin.DedicatedPerkPage.Value;
 
             foreach (BindingDefinition bindable in bindings)
             {
@@ -77,7 +78,7 @@ public static class PrimaryLoader
             foreach (ExperimentalDefinition experimental in experimentals)
             {
                 Perk perk = experimental.Perk;
-                Register(perkDb, perk, inGameDatabase, "unstable");
+                Register(perkDb, perk, inGamePool, "unstable");
 
                 Debug.Log($"[MelvoTec] Registered Experimental Perk {perk.title}");
             }
@@ -85,7 +86,7 @@ public static class PrimaryLoader
             foreach (PerkDefinition p in perks)
             {
                 Perk perk = p.Perk;
-                Register(perkDb, perk, inGameDatabase, "standard");
+                Register(perkDb, perk, inGamePool, "standard");
 
                 Debug.Log($"[MelvoTec] Registered Perk {perk.title}");
             }
@@ -121,16 +122,17 @@ public static class PrimaryLoader
         }
 
         /// <summary>
-        /// Adds the mod tag and the given tags to the perk, puts it in PerkDatabase and, unless
-        /// it is kept out, in the mod's asset database.
+        /// Adds the mod tag and the given tags to the perk, puts it in PerkDatabase and in the
+        /// mod's asset database and, when it is kept out of the game's pools, sets its pool to Null.
         /// </summary>
-        private static void Register(WKAssetDatabase perkDb, Perk perk, bool inGameDatabase, params string[] tags)
+        private static void Register(WKAssetDatabase perkDb, Perk perk, bool inGamePool, params string[] tags)
         {
             perk.tags.Add(NefariousPlugin.ModTag);
             perk.tags.AddRange(tags);
             PerkDatabase.Add(perk);
-            if (inGameDatabase)
-                perkDb.perkAssets.Add(perk);
+            perkDb.perkAssets.Add(perk);
+            if (!inGamePool)
+                perk.spawnPool = Perk.PerkPool.Null;
         }
     }
 }

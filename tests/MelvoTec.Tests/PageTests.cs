@@ -9,10 +9,10 @@ namespace MelvoTec.Tests;
 
 public class PageTests : GameTest
 {
-    private static App_PerkPage Page(App_PerkPage.PerkPageType type) =>
+    internal static App_PerkPage Page(App_PerkPage.PerkPageType type) =>
         Resources.FindObjectsOfTypeAll<App_PerkPage>().First(p => p.perkPageType == type && p.GetComponent<AbyssPerkPageMarker>() == null);
 
-    private static List<Perk> Cards(App_PerkPage page) =>
+    internal static List<Perk> Cards(App_PerkPage page) =>
         page.cardParent.GetComponentsInChildren<App_PerkPage_Card>(true).Where(c => c != null).Select(c => c.perk).ToList();
 
     [Fact]

@@ -1,7 +1,9 @@
-using System.Collections;
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Runtime.Loader;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -81,43 +83,82 @@ public class PluginTests : GameTest
     }
 
     /// <summary>
-    /// A second copy of the mod, the loader and the game in their own load context: the trinket
-    /// framework is not loaded there and the dedicated perk page is on.
+    /// A second copy of the mod, the loader, the game and these tests in their own load context:
+    /// the trinket framework is not loaded there and the dedicated perk page is on.
     /// </summary>
     [Fact]
-    public void WithoutTheTrinketFrameworkBindingsAreSkippedAndTheDedicatedPageKeepsPerksOutOfTheGame()
+    public void WithoutTheTrinketFrameworkBindingsAreSkippedAndTheDedicatedPageKeepsPerksOffTheGamesPages()
     {
         string dir = Path.GetDirectoryName(typeof(NefariousPlugin).Assembly.Location);
         var context = new AssemblyLoadContext("without-framework");
         context.Resolving += (c, name) => File.Exists(Path.Combine(dir, name.Name + ".dll")) ? c.LoadFromAssemblyPath(Path.Combine(dir, name.Name + ".dll")) : null;
-        Assembly Load(string name) => context.LoadFromAssemblyPath(Path.Combine(dir, name + ".dll"));
-        Load("UnityEngine");
-        Assembly loader = Load("BepInEx"), mod = Load("MelvoTec"), game = Load("Assembly-CSharp"), framework = Load("TrinketAndBindingFramework");
+        foreach (string name in new[] { "UnityEngine", "BepInEx", "MelvoTec", "Assembly-CSharp", "TrinketAndBindingFramework" })
+            context.LoadFromAssemblyPath(Path.Combine(dir, name + ".dll"));
+        MethodInfo run = context.LoadFromAssemblyPath(typeof(PluginTests).Assembly.Location).GetType(typeof(PluginTests).FullName)
+            .GetMethod(nameof(DedicatedPageOnWithoutTheFramework), BindingFlags.NonPublic | BindingFlags.Static);
+        TextWriter log = Console.Out;
+        try
+        {
+            run.Invoke(null, null);
+        }
+        catch (TargetInvocationException e)
+        {
+            ExceptionDispatchInfo.Throw(e.InnerException);
+        }
+        finally
+        {
+            Console.SetOut(log);
+        }
+    }
 
+    /// <summary>
+    /// Runs in the second copy, so every type here is that copy's. Its log goes to the console
+    /// only, apart from the first copy's.
+    /// </summary>
+    private static void DedicatedPageOnWithoutTheFramework()
+    {
+        Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
         string cfg = Path.Combine(Paths.ConfigPath, "com.MelvoTec.cfg");
         string kept = File.ReadAllText(cfg);
         File.WriteAllText(cfg, kept.Replace("Use Dedicated Perk Page = false", "Use Dedicated Perk Page = true"));
         try
         {
-            loader.GetType("BepInEx.Bootstrap.Chainloader").GetMethod("LoadPlugins").Invoke(null, new object[] { new[] { mod.GetType("MelvoTec.NefariousPlugin") } });
-            game.GetType("CL_GameManager").GetMethod("StartGame").Invoke(null, null);
+            Chainloader.LoadPlugins(typeof(NefariousPlugin));
+            CL_GameManager.StartGame();
         }
         finally
         {
             File.WriteAllText(cfg, kept);
         }
 
-        Assert.Empty((IDictionary)framework.GetType("TrinketAndBindingFramework.TrinketRegistry").GetField("Bindings").GetValue(null));
-        var registered = ((IList)mod.GetType("MelvoTec.PerkDatabase").GetField("Perks").GetValue(null)).Cast<object>()
-            .Select(p => (string)p.GetType().GetField("id").GetValue(p)).ToList();
-        object combined = game.GetType("CL_AssetManager").GetMethod("GetFullCombinedAssetDatabase").Invoke(null, null);
-        var inGame = ((IList)combined.GetType().GetField("perkAssets").GetValue(combined)).Cast<object>()
-            .Select(p => (string)p.GetType().GetField("id").GetValue(p)).ToList();
-        Assert.Contains("melvotec_fragility_binding", registered);
-        Assert.Contains("melvotec_dividends_perk", registered);
-        Assert.Contains("melvotec_fragility_binding", inGame);
-        Assert.DoesNotContain("melvotec_dividends_perk", inGame);
-        Assert.DoesNotContain("melvotec_thebrink_experimental", inGame);
+        Assert.Empty(TrinketRegistry.Bindings);
+        Assert.Contains(PerkDatabase.Perks, p => p.id == "melvotec_fragility_binding");
+
+        // The game's own cards never deal a standard or experimental perk of the mod; the extra card does.
+        foreach (var (type, tag) in new[] { (App_PerkPage.PerkPageType.stable, "standard"), (App_PerkPage.PerkPageType.unstable, "unstable") })
+        {
+            App_PerkPage page = PageTests.Page(type);
+            for (int i = 0; i < 10; i++)
+            {
+                page.GenerateCards(false);
+                Engine.Step();
+                List<Perk> cards = PageTests.Cards(page);
+                Assert.Equal(4, cards.Count);
+                Assert.DoesNotContain(cards.SkipLast(1), p => p.tags.Contains("standard") || p.tags.Contains("unstable"));
+                Assert.Contains(tag, cards.Last().tags);
+            }
+        }
+
+        // The game finds the mod's perks by id: a disk revival keeps Dividends, which refunds lost items.
+        Take("melvotec_dividends_perk", 2);
+        for (int i = 0; i < 8; i++) Inv.AddItemToInventoryScreen(Vector3.zero, NewItem("item_floppy_lost"));
+        CL_SaveManager.SaveState save = CL_SaveManager.SaveState.Create(CL_SaveManager.SaveType.disk);
+        Take("melvotec_dejavu_experimental");
+        Player.Kill("test");
+        CL_GameManager.gMan.Revive(save);
+        Engine.Run(0.1f);
+        Assert.Equal(2, Player.GetPerk("melvotec_dividends_perk").stackAmount);
+        Assert.Equal(10, CL_GameManager.GetRoaches(false));
     }
 
     private static string Dump(string file) => File.ReadAllText(Path.Combine(Paths.PluginPath, "AssetDumps", file));

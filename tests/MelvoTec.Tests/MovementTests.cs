@@ -44,6 +44,16 @@ public class MovementTests : GameTest
 
             Tap("Jump");
             Assert.Equal(2, raised.Count);
+
+            // A custom double jump raises them once too.
+            Take("melvotec_peripheraldosing_perk");
+            Engine.Run(2f);
+            JumpOffTheGround();
+            Tap("Jump");
+            before = Velocity;
+            Tap("Jump");
+            Assert.Equal(4, raised.Count);
+            Assert.Equal(before.y, raised[3].Value.y, 3);
         }
         finally
         {
@@ -144,13 +154,15 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job29_ProprioceptiveDriftTurnsAnExtraJumpIntoADashAlongTheView()
+    public void Job29_ProprioceptiveDriftTurnsItsOwnDoubleJumpIntoADashAlongTheView()
     {
         Take("melvotec_proprioceptivedrift_perk");
-        Player.extraJumps = 1;
         Player.cam.transform.forward = new Vector3(0f, 0f, 1f);
         Engine.Step();
         JumpOffTheGround();
+        Assert.Equal(0f, Velocity.z);
+        Assert.Null(Player.curBuffs.GetBuffContainer("melvotec_proprioceptivedrift_pillsbuff"));
+        SetPrivate(Player, "vel", Velocity + new Vector3(3f, 0f, 0f));
         Vector3 before = Velocity;
         Tap("Jump");
         Assert.True(Velocity.z > before.magnitude);

@@ -1,4 +1,5 @@
 using HarmonyLib;
+using MelvoTec.Functions;
 
 namespace MelvoTec.Perks.Modules;
 
@@ -81,6 +82,8 @@ public static class DoubleJumpConsumptionPatch
         
         // __0 is the first by-ref parameter of AttemptDoubleJump and receives overrideForce.
         __result = custom.ConsumeDoubleJump(out __0);
+        // Marked as an override's jump is, so the jump raises ExtraJumpEvents.
+        if (__result) JumpDetectionFunction.MarkPerkJump(ENT_Player.GetPlayer());
         return false;
     }
 }

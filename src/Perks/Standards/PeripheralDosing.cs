@@ -130,18 +130,9 @@ public static class PeripheralDosing
     
     // Midair Double Jump
     
+    // Its jumps raise ExtraJumpEvents, whose handler above applies the buff.
     public class DosingPerkModule : CustomDoubleJumpModule
     {
-        public override bool ConsumeDoubleJump(out bool overrideForce)
-        {
-            // The base class tracks the jump count. The buff is applied only when a jump was
-            // actually consumed.
-            var result = base.ConsumeDoubleJump(out overrideForce);
-            if (!result) return false;
-            
-            PDosingBuff(ENT_Player.GetPlayer());
-            return true;
-        }
     }
     
     // Spawn Chance

@@ -200,6 +200,8 @@ public class BuffContainer
     public bool unscaledTime;
     public float multiplier = 1f;
     public List<Buff> buffs = new();
+    /// <summary>Stand-in only: the owning perk's buffMultiplier × stack evaluation multiplier.</summary>
+    internal float perkMultiplier = 1f;
 
     /// <summary>A buff that is lost over time runs down its time, and its strength with it.</summary>
     public void Update()
@@ -216,7 +218,7 @@ public class BuffHolder
     public List<BuffContainer> currentBuffs = new();
 
     public float GetBuff(string id) =>
-        currentBuffs.Sum(c => c.multiplier * c.buffs.Where(b => b.id == id).Sum(b => b.amount));
+        currentBuffs.Sum(c => c.multiplier * c.perkMultiplier * c.buffs.Where(b => b.id == id).Sum(b => b.amount));
 
     public BuffContainer GetBuffContainer(string id) => currentBuffs.FirstOrDefault(c => c.id == id);
 

@@ -164,6 +164,7 @@ public class ENT_Player : GameEntity
         {
             if (!owned.canStack || owned.stackAmount >= owned.stackMax) return;
             owned.stackAmount = Mathf.Min(owned.stackMax, owned.stackAmount + amount);
+            RenewBuff(owned);
         }
         foreach (PerkModule module in owned.modules) module.AddModule(amount, true);
         if (!silent) Debug.Log($"[Game] Perk taken: {owned.title} x{owned.stackAmount}");
@@ -175,9 +176,16 @@ public class ENT_Player : GameEntity
         Perk owned = Instantiate(asset);
         owned.player = this;
         owned.stackAmount = stacks;
+        RenewBuff(owned);
         perks.Add(owned);
         if (owned.useBuff && owned.buff != null) curBuffs.AddBuff(owned.buff);
         return owned;
+    }
+
+    /// <summary>Counts an owned perk's buff at its buffMultiplier × stack evaluation multiplier.</summary>
+    private static void RenewBuff(Perk owned)
+    {
+        if (owned.buff != null) owned.buff.perkMultiplier = owned.buffMultiplier * owned.GetStackEvaluationMultiplier();
     }
 
     /// <summary>Takes one stack away, or the whole perk when it is the last stack or removeAll is set.</summary>
@@ -188,6 +196,7 @@ public class ENT_Player : GameEntity
         if (!removeAll && owned.stackAmount > 1)
         {
             owned.stackAmount--;
+            RenewBuff(owned);
             return;
         }
         perks.Remove(owned);

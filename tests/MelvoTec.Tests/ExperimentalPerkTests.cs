@@ -46,7 +46,7 @@ public class ExperimentalPerkTests : GameTest
     public void Job20_DejaVuGivesBackCopiesOfFoodAndBuffsButNotGrubs()
     {
         Take("melvotec_dejavu_experimental", 3);
-        Assert.Equal(6, Inv.GetCapacity());
+        Assert.Equal(4, Inv.GetCapacity());
         for (int i = 0; i < 6; i++) ((HandItem_Food)Hold("item_beans")).Eat();
         for (int i = 0; i < 6; i++) Hold("item_injector").Use();
         for (int i = 0; i < 6; i++) Hold("item_grub").Use();

@@ -181,4 +181,17 @@ public class StandardPerkTests : GameTest
         Assert.Equal(0.1f, Player.curBuffs.GetBuff("addJump"), 3);
         Assert.StartsWith("(+) Improves air control by 52%.\r\n(+) 13% increased", asset.GetDescription(false, false, false, false));
     }
+
+    [Fact]
+    public void Job18_StreamliningBuffsGrowWithEachStackAsItsTotalDescriptionSays()
+    {
+        Perk owned = Take("melvotec_streamlining_perk", 3);
+        Assert.StartsWith("(+) Improves air control by 64%.\r\n(+) 16% increased", owned.GetDescription(true, false, false, false));
+        Assert.Equal(0.64f, Player.curBuffs.GetBuff("addAirControl"), 3);
+        Assert.Equal(0.16f, Player.curBuffs.GetBuff("addSpeed"), 3);
+        Assert.Equal(0.16f, Player.curBuffs.GetBuff("addJump"), 3);
+
+        Player.RemovePerk(owned);
+        Assert.Equal(0.52f, Player.curBuffs.GetBuff("addAirControl"), 3);
+    }
 }

@@ -32,7 +32,8 @@ public class CombinationManager : MonoBehaviour
     private void CheckCombinations()
     {
         // A combination needs one owned perk from FirstSlotPerks and a different owned perk from
-        // SecondSlotPerks. In each list, the first owned id wins.
+        // SecondSlotPerks. In each list, the first owned id wins; the second list skips the perk
+        // that fills the first slot.
         foreach (var combination in ComboPerkLoader.comboPerks)
         {
             if (combination == null || combination.Perk == null)
@@ -66,7 +67,7 @@ public class CombinationManager : MonoBehaviour
             var secondPerk =
                 combination.SecondSlotPerks
                 .Select(id => player.GetPerk(id))
-                .FirstOrDefault(perk => perk != null);
+                .FirstOrDefault(perk => perk != null && perk != firstPerk);
 
             if (secondPerk == null)
             {

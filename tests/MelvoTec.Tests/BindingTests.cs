@@ -42,7 +42,7 @@ public class BindingTests : GameTest
         Assert.Equal(-0.75f, Player.curBuffs.GetBuff("addStaminaRegen"), 3);
         Player.hands[0].gripStrength = 2f;
         Player.hands[0].AddGripStrength(2f);
-        Assert.Equal(3.5f, Player.hands[0].gripStrength, 3);
+        Assert.Equal(2.5f, Player.hands[0].gripStrength, 3);
         Player.hands[0].gripStrength = 3f;
         Sprint(1f);
         Assert.Equal(3f + 0.5f - 1f, Player.hands[0].gripStrength, 1);

@@ -55,8 +55,7 @@ public static class Comboed
     }
     
     /// <summary>
-    /// The slowdown is applied here even though the perk is never checked, so it runs on every
-    /// player who takes damage.
+    /// The slowdown is applied only to a player who holds the binding.
     /// </summary>
     [HarmonyPatch(typeof(ENT_Player), nameof(ENT_Player.Damage))]
     public static class ComboDamagePatch
@@ -64,8 +63,9 @@ public static class Comboed
         [HarmonyPrefix]
         public static void Prefix(ENT_Player __instance, out bool __state, Damageable.DamageInfo info)
         {
-            // Decided before Damage runs, using the incoming amount; 0.25 or less never slows.
-            __state = info != null && info.amount > .25;
+            // Decided before Damage runs, using the incoming amount and whether the binding is
+            // held; 0.25 or less never slows.
+            __state = info != null && info.amount > .25 && __instance.HasPerk($"{NefariousPlugin.ModTag}_tagteam_binding");
         }
 
         [HarmonyPostfix]

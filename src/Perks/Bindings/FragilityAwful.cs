@@ -109,9 +109,9 @@ namespace MelvoTec.Perks.Bindings
 
                 if (__instance.HasPerk("melvotec_fragilityawful_binding"))
                 {
-                    // Gains are scaled by 0.75 / multiplier. Example: 10 grip at multiplier 1
-                    // becomes 7.5.
-                    amount = amount * (0.75f * (1.0f / __instance.GetPerk("melvotec_fragilityawful_binding").GetStackEvaluationMultiplier()));
+                    // Gains are scaled by 0.25 / multiplier. Example: 10 grip at multiplier 1
+                    // becomes 2.5.
+                    amount = amount * (0.25f * (1.0f / __instance.GetPerk("melvotec_fragilityawful_binding").GetStackEvaluationMultiplier()));
                 }
             }
         }

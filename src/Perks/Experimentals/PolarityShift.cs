@@ -404,6 +404,7 @@ namespace MelvoTec.Perks.Experimentals
                 {
                     // Gravity is off, charge is regenerating
                     chargeTime = Mathf.Min(chargeTime + RechargeRate * Time.deltaTime, maxCharge);
+                    if (perk != null) perk.SetBarValue(maxCharge > 0f ? chargeTime / maxCharge : 0f);
 
                     // Activation is allowed at any charge above zero, not only at full.
                     if (InputManager.GetButton("Jump").Down && chargeTime > 0f)

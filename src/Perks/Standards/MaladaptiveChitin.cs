@@ -112,9 +112,10 @@ public static class MaladaptiveChitin
             base.Initialize(p, firstTime);
             player = AccessTools.Field(typeof(Perk), "player").GetValue(p) as ENT_Player;
 
-            if (player != null)
+            if (player != null && firstTime)
             {
-                // Remembers the player's own delay so OnDestroy can put it back.
+                // Remembers the player's own delay on the first take, before Update zeroes it, so
+                // OnDestroy can put it back.
                 baseHealDelay = player.healDelay;
             }
         }

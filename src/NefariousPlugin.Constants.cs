@@ -1,8 +1,4 @@
-using System;
 using BepInEx;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace MelvoTec;
 
@@ -19,7 +15,7 @@ public partial class NefariousPlugin : BaseUnityPlugin
     /// <summary>
     /// The unique identifier of the plugin, also used as the Harmony id.
     /// </summary>
-    public const string Id = $"com.MelvoTec";
+    public const string Id = "com.MelvoTec";
     
     /// <summary>
     /// The display name of the mod.

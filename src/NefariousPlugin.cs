@@ -17,7 +17,7 @@ namespace MelvoTec
     /// The plugin declares the trinket framework only as a soft dependency, so it still loads
     /// without it.
     /// </summary>
-    [BepInPlugin("com.MelvoTec", "MelvoTec", "1.3.0")]
+    [BepInPlugin(Id, Name, "1.3.0")]
     [BepInDependency("com.cicismods.trinketandbindingframework", BepInDependency.DependencyFlags.SoftDependency)]
 
     public partial class NefariousPlugin : BaseUnityPlugin
@@ -127,7 +127,7 @@ namespace MelvoTec
 
             // The Harmony id must be unique to this plugin, because other mods look up or remove
             // patches by it.
-            var harmony = new Harmony("com.MelvoTec");
+            var harmony = new Harmony(Id);
             harmony.PatchAll();
             DoubleJumpOverridePatch.PatchAll(harmony);
             var initInfo = AccessTools.Method(typeof(OS_Filesystem), "Initialize");

@@ -15,7 +15,7 @@ public class BindingTests : GameTest
     }
 
     [Fact]
-    public void Job24_OsteoporosisWeakensStaminaAndGivesTwoPillBottles()
+    public void OsteoporosisWeakensStaminaAndGivesTwoPillBottles()
     {
         Take("melvotec_fragility_binding");
         Assert.Equal(2, Inv.bagItems.Count(i => i.prefabName == "Item_Hands_PillBottle"));
@@ -34,7 +34,7 @@ public class BindingTests : GameTest
     }
 
     [Fact]
-    public void Job25_OsteoporosisUnnerfedIsHarsherAndScoresMore()
+    public void OsteoporosisUnnerfedIsHarsherAndScoresMore()
     {
         Take("melvotec_fragilityawful_binding");
         Assert.Equal(1.5f, TrinketRegistry.Bindings["melvotec_fragilityawful_binding"].ScoreMultiplierBonus);
@@ -49,7 +49,7 @@ public class BindingTests : GameTest
     }
 
     [Fact]
-    public void Job26_ComboedSlowsAndPushesAwayFromAHit()
+    public void ComboedSlowsAndPushesAwayFromAHit()
     {
         Take("melvotec_tagteam_binding");
         Player.Damage(new Damageable.DamageInfo { amount = 0f, direction = new Vector3(1f, 0f, 0f) });
@@ -63,7 +63,7 @@ public class BindingTests : GameTest
     }
 
     [Fact]
-    public void Job27_ButterfingersDropsHeldItemsOnDamageButNeverTheHammer()
+    public void ButterfingersDropsHeldItemsOnDamageButNeverTheHammer()
     {
         Take("melvotec_butterfingers_binding");
         Hold("item_hammer", 0);
@@ -80,7 +80,7 @@ public class BindingTests : GameTest
     }
 
     [Fact]
-    public void Job27_ButterfingersDropsAnItemInUseOnceItIsFree()
+    public void ButterfingersDropsAnItemInUseOnceItIsFree()
     {
         Take("melvotec_butterfingers_binding");
         HandItem eye = Hold("item_blinkeye", 1);

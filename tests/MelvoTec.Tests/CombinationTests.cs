@@ -10,7 +10,7 @@ public class CombinationTests : GameTest
     private const string Armory = "melvotec_rambo_perk";
 
     [Fact]
-    public void Job09_OwningBothSlotsGrantsTheCombinationWithASoundAndANotice()
+    public void OwningBothSlotsGrantsTheCombinationWithASoundAndANotice()
     {
         Take("Perk_HeavyStrike");
         Take("Perk_AmmoSpiracles");
@@ -27,7 +27,7 @@ public class CombinationTests : GameTest
     }
 
     [Fact]
-    public void Job09_ProprioceptiveDriftNeedsUnstoppableConvictionAndRabbitDnaOrPulseBladder()
+    public void ProprioceptiveDriftNeedsUnstoppableConvictionAndRabbitDnaOrPulseBladder()
     {
         Take("Perk_U_T3_UnstoppableConviction");
         Engine.Run(0.6f);
@@ -46,7 +46,7 @@ public class CombinationTests : GameTest
     }
 
     [Fact]
-    public void Job28_AugmentedArmoryMakesGunsAutomaticWithBiggerMagazinesAndReloadsFromTheBag()
+    public void AugmentedArmoryMakesGunsAutomaticWithBiggerMagazinesAndReloadsFromTheBag()
     {
         Take(Armory);
         Assert.Equal(2, Inv.GetItemsByTag("ammo_10mm").Count);
@@ -72,7 +72,7 @@ public class CombinationTests : GameTest
     }
 
     [Fact]
-    public void Job28_ConservationModeRefundsShotsInsteadOfGrowingTheMagazine()
+    public void ConservationModeRefundsShotsInsteadOfGrowingTheMagazine()
     {
         NefariousPlugin.AugmentedArmoryAmmoAddition.Value = false;
         try
@@ -96,7 +96,7 @@ public class CombinationTests : GameTest
     }
 
     [Fact]
-    public void Job28_AugmentedArmoryCountersTheHeavyItemPenalty()
+    public void AugmentedArmoryCountersTheHeavyItemPenalty()
     {
         Take(Armory);
         Take("Perk_Item_Heavy");

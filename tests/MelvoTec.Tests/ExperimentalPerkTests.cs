@@ -11,7 +11,7 @@ public class ExperimentalPerkTests : GameTest
     private const string Whiplash = "melvotec_peripheralwhiplash_debuff";
 
     [Fact]
-    public void Job19_BleedingEdgeRegeneratesLowGripAndDrainsHealthDownToOne()
+    public void BleedingEdgeRegeneratesLowGripAndDrainsHealthDownToOne()
     {
         Take("melvotec_bleedingedge_experimental");
         Player.hands[0].gripStrength = 2f;
@@ -35,7 +35,7 @@ public class ExperimentalPerkTests : GameTest
     }
 
     [Fact]
-    public void Job19_BleedingEdgeDoesNothingAboveHalfGrip()
+    public void BleedingEdgeDoesNothingAboveHalfGrip()
     {
         Take("melvotec_bleedingedge_experimental");
         Engine.Run(2f);
@@ -43,7 +43,7 @@ public class ExperimentalPerkTests : GameTest
     }
 
     [Fact]
-    public void Job20_DejaVuGivesBackCopiesOfFoodAndBuffsButNotGrubs()
+    public void DejaVuGivesBackCopiesOfFoodAndBuffsButNotGrubs()
     {
         Take("melvotec_dejavu_experimental", 3);
         Assert.Equal(4, Inv.GetCapacity());
@@ -56,7 +56,7 @@ public class ExperimentalPerkTests : GameTest
     }
 
     [Fact]
-    public void Job20_DejaVuCopiesABlinkEyeOnlyOnItsLastCharge()
+    public void DejaVuCopiesABlinkEyeOnlyOnItsLastCharge()
     {
         Take("melvotec_dejavu_experimental", 3);
         for (int eyes = 0; eyes < 10 && Inv.bagItems.Count == 0; eyes++)
@@ -86,7 +86,7 @@ public class ExperimentalPerkTests : GameTest
     private static string LastNotice() => Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().LastOrDefault()?.text;
 
     [Fact]
-    public void Job22_HoldingDropOnAnEmptyHandGrantsAnItemAndWhiplashThenDeniesDuringTheCooldown()
+    public void HoldingDropOnAnEmptyHandGrantsAnItemAndWhiplashThenDeniesDuringTheCooldown()
     {
         Take("melvotec_thebrink_experimental");
         InputManager.SetButton("Drop_Left", true);
@@ -122,7 +122,7 @@ public class ExperimentalPerkTests : GameTest
     }
 
     [Fact]
-    public void Job22_TheBrinkTransmutesHeldIngredientsAndHalvesItsItemsBuffs()
+    public void TheBrinkTransmutesHeldIngredientsAndHalvesItsItemsBuffs()
     {
         Take("melvotec_thebrink_experimental");
         foreach (string id in new[] { "item_beans", "item_blinkeye", "item_injector" }) Inv.AddItemToInventoryScreen(Vector3.zero, NewItem(id));
@@ -143,7 +143,7 @@ public class ExperimentalPerkTests : GameTest
     }
 
     [Fact]
-    public void Job22_TheBrinkAndTheAutotomyPerksAreNeverOfferedTogether()
+    public void TheBrinkAndTheAutotomyPerksAreNeverOfferedTogether()
     {
         Perk brink = Asset("melvotec_thebrink_experimental");
         Take("Perk_PartialAwakening");
@@ -154,7 +154,7 @@ public class ExperimentalPerkTests : GameTest
     }
 
     [Fact]
-    public void Job23_PeripheralWhiplashLowersStatsLessWithResistanceAndEachStackEndsAfter210Seconds()
+    public void PeripheralWhiplashLowersStatsLessWithResistanceAndEachStackEndsAfter210Seconds()
     {
         Take(Whiplash);
         Engine.Step();
@@ -175,7 +175,7 @@ public class ExperimentalPerkTests : GameTest
     }
 
     [Fact]
-    public void Job12_EachStackExpiresOnItsOwnTimerThroughSaveAndLoad()
+    public void EachStackExpiresOnItsOwnTimerThroughSaveAndLoad()
     {
         Perk whiplash = Take(Whiplash);
         var timer = (MelvoTec.Perks.Modules.PerkModule_StackRemovalTimer)whiplash.modules[1];
@@ -202,7 +202,7 @@ public class ExperimentalPerkTests : GameTest
     }
 
     [Fact]
-    public void Job12_StackTimersCutShortInTheSaveArePaddedAtFullDuration()
+    public void StackTimersCutShortInTheSaveArePaddedAtFullDuration()
     {
         Take(Whiplash);
         Engine.Run(100f, 0.5f);

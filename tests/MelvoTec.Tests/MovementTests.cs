@@ -19,7 +19,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job10_ExtraJumpsRaiseTheEventsWithTheVelocityFromBefore()
+    public void ExtraJumpsRaiseTheEventsWithTheVelocityFromBefore()
     {
         var raised = new List<Vector3?>();
         void Handler(ENT_Player player, Vector3? velocity) => raised.Add(velocity);
@@ -62,7 +62,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job11_CustomDoubleJumpGivesOneMidairJumpRefilledOnTheGround()
+    public void CustomDoubleJumpGivesOneMidairJumpRefilledOnTheGround()
     {
         PerkModule module = Take("melvotec_peripheraldosing_perk").modules.Single();
         Engine.Step();
@@ -82,7 +82,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job17_PeripheralDosingJumpsLowerGravityForAWhile()
+    public void PeripheralDosingJumpsLowerGravityForAWhile()
     {
         Take("melvotec_peripheraldosing_perk");
         Engine.Step();
@@ -100,7 +100,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job17_PeripheralDosingIsOfferedFiveTimesAsOftenWithPeripheralBinding()
+    public void PeripheralDosingIsOfferedFiveTimesAsOftenWithPeripheralBinding()
     {
         SpawnTable.SpawnSettings settings = Asset("melvotec_peripheraldosing_perk").spawnSettings;
         Assert.Equal(3f, settings.GetEffectiveSpawnChance());
@@ -109,7 +109,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job21_PolarityShiftInvertsGravityUntilJumpAgainOrTheChargeRunsOut()
+    public void PolarityShiftInvertsGravityUntilJumpAgainOrTheChargeRunsOut()
     {
         Perk shift = Take("melvotec_polarityshift_experimental");
         PerkModule module = shift.modules[0];
@@ -145,7 +145,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job21_PolarityShiftIsNotOfferedWithFractalImplant()
+    public void PolarityShiftIsNotOfferedWithFractalImplant()
     {
         Perk shift = Asset("melvotec_polarityshift_experimental");
         Assert.True(shift.CanSpawn());
@@ -154,7 +154,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job29_ProprioceptiveDriftTurnsItsOwnDoubleJumpIntoADashAlongTheView()
+    public void ProprioceptiveDriftTurnsItsOwnDoubleJumpIntoADashAlongTheView()
     {
         Take("melvotec_proprioceptivedrift_perk");
         Player.cam.transform.forward = new Vector3(0f, 0f, 1f);

@@ -16,7 +16,7 @@ public class PageTests : GameTest
         page.cardParent.GetComponentsInChildren<App_PerkPage_Card>(true).Where(c => c != null).Select(c => c.perk).ToList();
 
     [Fact]
-    public void Job05_DedicatedPageAddsOneCardOfItsTagAndNeverOffersAPerkTwiceUntilCleared()
+    public void DedicatedPageAddsOneCardOfItsTagAndNeverOffersAPerkTwiceUntilCleared()
     {
         NefariousPlugin.DedicatedPerkPage.Value = true;
         try
@@ -65,7 +65,7 @@ public class PageTests : GameTest
         Resources.FindObjectsOfTypeAll<OS_Manager>().First(m => m.transform.parent.name == prop).filesystem;
 
     [Fact]
-    public void Job06_AbyssTerminalGetsOnePerkPageThatBuysAsUnstable()
+    public void AbyssTerminalGetsOnePerkPageThatBuysAsUnstable()
     {
         OS_Filesystem abyss = Terminal("Prop_UpgradeConsole_ScreenAndDisk Variant");
         abyss.Initialize(abyss.manager);
@@ -98,7 +98,7 @@ public class PageTests : GameTest
     }
 
     [Fact]
-    public void Job07_CombinationTitlesAreStyledOnlyWithColour()
+    public void CombinationTitlesAreStyledOnlyWithColour()
     {
         Perk armory = Asset("melvotec_rambo_perk");
         Assert.Equal("<color=#808080>Combination</color>\n<color=#B56CFF><shimmer s=0.1><shake a=0.01>Augmented Armory</shake></shimmer></color>", armory.GetTitle(true));
@@ -107,7 +107,7 @@ public class PageTests : GameTest
     }
 
     [Fact]
-    public void Job08_PerkPoolIsLoggedForTheFirstFourCallsOnly()
+    public void PerkPoolIsLoggedForTheFirstFourCallsOnly()
     {
         App_PerkPage stable = Page(App_PerkPage.PerkPageType.stable);
         for (int i = 0; i < 5; i++) stable.GetRandomPerk(new List<Perk> { Asset("Perk_DeepPockets") });

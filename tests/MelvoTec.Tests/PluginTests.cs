@@ -20,7 +20,7 @@ namespace MelvoTec.Tests;
 public class PluginTests : GameTest
 {
     [Fact]
-    public void Job01_AwakeBindsTheEditedSettingsPatchesAndKeepsOneCombinationManager()
+    public void AwakeBindsTheEditedSettingsPatchesAndKeepsOneCombinationManager()
     {
         string cfg = File.ReadAllText(Path.Combine(Paths.ConfigPath, "com.MelvoTec.cfg"));
         Assert.Equal(11, cfg.Split('\n').Count(line => line.Contains(" = ") && !line.StartsWith("#")));
@@ -35,7 +35,7 @@ public class PluginTests : GameTest
     }
 
     [Fact]
-    public void Job02_GameModeLeavesLeaderboardsOff()
+    public void GameModeLeavesLeaderboardsOff()
     {
         M_Gamemode mode = CL_GameManager.GetBaseGamemode();
         mode.Initialize();
@@ -44,7 +44,7 @@ public class PluginTests : GameTest
     }
 
     [Fact]
-    public void Job03_OnlyGameMainSetsTheCheatFlag()
+    public void OnlyGameMainSetsTheCheatFlag()
     {
         CommandConsole.hasCheated = false;
         SceneManager.LoadScene("Main-Menu");
@@ -56,7 +56,7 @@ public class PluginTests : GameTest
     private static readonly string[] BindingIds = { "melvotec_fragility_binding", "melvotec_tagteam_binding", "melvotec_butterfingers_binding", "melvotec_fragilityawful_binding" };
 
     [Fact]
-    public void Job04_EveryPerkIsRegisteredOnceWithItsTags()
+    public void EveryPerkIsRegisteredOnceWithItsTags()
     {
         var expected = new (string id, string tag)[]
         {
@@ -164,7 +164,7 @@ public class PluginTests : GameTest
     private static string Dump(string file) => File.ReadAllText(Path.Combine(Paths.PluginPath, "AssetDumps", file));
 
     [Fact]
-    public void Job30_AudioLoggerSortsLoadedClipsBySearchTerm()
+    public void AudioLoggerSortsLoadedClipsBySearchTerm()
     {
         AudioLogger.Dump("perk", "eye", null);
         string dump = Dump("AudioDumps.txt");
@@ -175,7 +175,7 @@ public class PluginTests : GameTest
     }
 
     [Fact]
-    public void Job31_ParticleInspectorReportsEachSystemWithItsPath()
+    public void ParticleInspectorReportsEachSystemWithItsPath()
     {
         ParticleInspector.Dump();
         string dump = Dump("ParticleInspector.txt");
@@ -185,7 +185,7 @@ public class PluginTests : GameTest
     }
 
     [Fact]
-    public void Job32_ParticleLoggerDumpsSystemsByRoot()
+    public void ParticleLoggerDumpsSystemsByRoot()
     {
         ParticleLogger.Dump();
         string dump = Dump("ParticleDump.txt");
@@ -194,7 +194,7 @@ public class PluginTests : GameTest
     }
 
     [Fact]
-    public void Job33_PerkLoggerReportsNullsInsteadOfThrowing()
+    public void PerkLoggerReportsNullsInsteadOfThrowing()
     {
         PerkLogger.RunAllChecks(PerkDatabase.Perks.Append(null).ToList());
         string dump = Dump("PerkDiagnostics.txt");

@@ -11,7 +11,7 @@ public class StandardPerkTests : GameTest
     private static ENV_VendingMachine Machine => Resources.FindObjectsOfTypeAll<ENV_VendingMachine>().Single();
 
     [Fact]
-    public void Job13_DividendsRefundsAShareOfVendingSpending()
+    public void DividendsRefundsAShareOfVendingSpending()
     {
         Take(Dividends);
         CL_GameManager.AddRoaches(100, false);
@@ -21,7 +21,7 @@ public class StandardPerkTests : GameTest
     }
 
     [Fact]
-    public void Job13_NoRefundForAFreeForcedOrFailedPurchase()
+    public void NoRefundForAFreeForcedOrFailedPurchase()
     {
         Take(Dividends);
         CL_GameManager.AddRoaches(15, false);
@@ -32,7 +32,7 @@ public class StandardPerkTests : GameTest
     }
 
     [Fact]
-    public void Job13_DividendsRefundsLostItemsOnADiskRevival()
+    public void DividendsRefundsLostItemsOnADiskRevival()
     {
         Take(Dividends);
         for (int i = 0; i < 8; i++) Inv.AddItemToInventoryScreen(Vector3.zero, NewItem("item_floppy_lost"));
@@ -58,7 +58,7 @@ public class StandardPerkTests : GameTest
     }
 
     [Fact]
-    public void Job13_DividendsIsNeverOfferedInUnlimitedMode()
+    public void DividendsIsNeverOfferedInUnlimitedMode()
     {
         Perk dividends = Asset(Dividends);
         Assert.True(dividends.CanSpawn());
@@ -74,7 +74,7 @@ public class StandardPerkTests : GameTest
     }
 
     [Fact]
-    public void Job14_CatalyticMembraneAddsAStackOfAnOwnedPerkOneFrameLater()
+    public void CatalyticMembraneAddsAStackOfAnOwnedPerkOneFrameLater()
     {
         Perk membrane = Asset("melvotec_catalyticmembrane_perk");
         Assert.False(membrane.CanSpawn());
@@ -90,7 +90,7 @@ public class StandardPerkTests : GameTest
     }
 
     [Fact]
-    public void Job14_CatalyticMembraneSkipsDebuffsAndFullPerks()
+    public void CatalyticMembraneSkipsDebuffsAndFullPerks()
     {
         Take("melvotec_peripheralwhiplash_debuff");
         Take("Perk_MetabolicStasis");
@@ -98,7 +98,7 @@ public class StandardPerkTests : GameTest
     }
 
     [Fact]
-    public void Job14_CatalyticMembraneTakesBindingsOnlyWithItsToggle()
+    public void CatalyticMembraneTakesBindingsOnlyWithItsToggle()
     {
         Perk membrane = Asset("melvotec_catalyticmembrane_perk");
         Player.AddPerk(TrinketAndBindingFramework.TrinketRegistry.Bindings["melvotec_fragility_binding"].PerkFactory().Single(), 1, true);
@@ -117,7 +117,7 @@ public class StandardPerkTests : GameTest
     }
 
     [Fact]
-    public void Job15_CachexicInstinctKeepsBuffsAtFullStrengthUntilTheyExpire()
+    public void CachexicInstinctKeepsBuffsAtFullStrengthUntilTheyExpire()
     {
         Hold("item_pillbottle").Use();
         Engine.Run(2f);
@@ -137,7 +137,7 @@ public class StandardPerkTests : GameTest
     }
 
     [Fact]
-    public void Job16_MaladaptiveChitinResistsHealsAndStrikesBack()
+    public void MaladaptiveChitinResistsHealsAndStrikesBack()
     {
         Take("melvotec_maladaptivechitin_perk");
         Engine.Step();
@@ -155,7 +155,7 @@ public class StandardPerkTests : GameTest
     }
 
     [Fact]
-    public void Job16_ChitinNeverStrikesBackForChitinSelfDeadOrUndamageableSources()
+    public void ChitinNeverStrikesBackForChitinSelfDeadOrUndamageableSources()
     {
         Take("melvotec_maladaptivechitin_perk");
         var attacker = new GameObject("Attacker").AddComponent<GameEntity>();
@@ -171,7 +171,7 @@ public class StandardPerkTests : GameTest
     }
 
     [Fact]
-    public void Job18_StreamliningBuffsAndDescribesEachStack()
+    public void StreamliningBuffsAndDescribesEachStack()
     {
         Perk asset = Asset("melvotec_streamlining_perk");
         Assert.StartsWith("(+) Improves air control by 40%.\r\n(+) 10% increased", asset.GetDescription(false, false, false, false));
@@ -183,7 +183,7 @@ public class StandardPerkTests : GameTest
     }
 
     [Fact]
-    public void Job18_StreamliningBuffsGrowWithEachStackAsItsTotalDescriptionSays()
+    public void StreamliningBuffsGrowWithEachStackAsItsTotalDescriptionSays()
     {
         Perk owned = Take("melvotec_streamlining_perk", 3);
         Assert.StartsWith("(+) Improves air control by 64%.\r\n(+) 16% increased", owned.GetDescription(true, false, false, false));

@@ -1,7 +1,5 @@
 using HarmonyLib;
 
-using MelvoTec.Loaders;
-
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -12,13 +10,13 @@ namespace MelvoTec.Patches;
 public static class DedicatedPerkPagePatch
 {
     /// <summary>
-    /// Keys are the integer values of perkPageType, and values are the tags a perk needs to fill
-    /// the extra card. Page types not listed here get no extra card.
+    /// Keys are page types, and values are the tags a perk needs to fill the extra card. Page
+    /// types not listed here get no extra card.
     /// </summary>
-    private static readonly Dictionary<int, string[]> PageTags = new()
+    private static readonly Dictionary<App_PerkPage.PerkPageType, string[]> PageTags = new()
     {
-        { 0, new[] { "standard" } },
-        { 1, new[] { "unstable" } }
+        { App_PerkPage.PerkPageType.stable, new[] { "standard" } },
+        { App_PerkPage.PerkPageType.unstable, new[] { "unstable" } }
     };
 
     [HarmonyPatch(typeof(App_PerkPage), nameof(App_PerkPage.GenerateCards))]
@@ -42,7 +40,7 @@ public static class DedicatedPerkPagePatch
             if (__instance == null)
                 return;
 
-            if (!PageTags.TryGetValue((int)__instance.perkPageType, out string[] allowedTags))
+            if (!PageTags.TryGetValue(__instance.perkPageType, out string[] allowedTags))
                 return;
 
             Debug.Log(

@@ -12,8 +12,8 @@ namespace MelvoTec.Perks.Experimentals
     {
         private static ExperimentalDefinition instance = null;
         /// <summary>
-        /// This is added to jump, so it lowers jump height by 0.4. The description's 0.4 mirrors
-        /// it.
+        /// This is added to jump, so it lowers jump height by 0.4. The description module shows
+        /// its magnitude.
         /// </summary>
         private const float PShiftJumpDebuff = -0.4f;
 
@@ -109,10 +109,9 @@ namespace MelvoTec.Perks.Experimentals
                         ? 1f
                         : total ? streamliningPerk.GetStackEvaluationMultiplier() : PerkDefinition.GetProjectedStackMultiplier(streamliningPerk);
 
-                    float pShiftJumpMulti = streamliningMultiplier;
-                    // 0.4 is the magnitude of PShiftJumpDebuff and must change with it. For
-                    // example, a streamlining multiplier of 1.5 shows 60.
-                    return 0.4f * pShiftJumpMulti;
+                    // The magnitude of PShiftJumpDebuff. For example, a streamlining multiplier
+                    // of 1.5 shows 60.
+                    return -PShiftJumpDebuff * streamliningMultiplier;
                 }
                 return Mathf.NaN;
             }
@@ -235,7 +234,7 @@ namespace MelvoTec.Perks.Experimentals
                 return totalDoubleJumps;
             }
 
-            private new Color GetChargeColor()
+            private Color GetChargeColor()
             {
                 float maxCharge = GetMaxCharge();
                 float chargePercent = maxCharge > 0f ? Mathf.Clamp01(chargeTime / maxCharge) : 0f;

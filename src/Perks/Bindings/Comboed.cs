@@ -12,7 +12,7 @@ namespace MelvoTec.Perks.Bindings
     /// </summary>
     public static class Comboed
     {
-        private static BindingDefinition? instance;
+        private static BindingDefinition instance;
 
         // Stacking binding to intensify you
         public static BindingDefinition Create()
@@ -56,7 +56,7 @@ namespace MelvoTec.Perks.Bindings
         public static class ComboDamagePatch
         {
             [HarmonyPrefix]
-            public static void Prefix(ENT_Player __instance, out (bool hasInfo, Vector3 direction) __state, Damageable.DamageInfo info)
+            public static void Prefix(ENT_Player __instance, out (bool positiveDamage, Vector3 direction) __state, Damageable.DamageInfo info)
             {
                 // This logs every Damage call, whether or not the player holds the perk.
                 Debug.Log($"[MelvoTec] [TagTeam] Player Damage called! Amount: {info?.amount}, Type: {info?.type}");
@@ -69,17 +69,15 @@ namespace MelvoTec.Perks.Bindings
                 }
                 else
                 {
-                    // Despite the name, hasInfo is true only for positive damage, so zero-damage
-                    // hits add no debuff or push.
-                    var amount = info.amount > 0;
-                    __state = (amount, info.direction);
+                    // Zero-damage hits add no debuff or push.
+                    __state = (info.amount > 0, info.direction);
                 }
             }
 
             [HarmonyPostfix]
-            public static void Postfix(ENT_Player __instance, (bool hasInfo, Vector3 direction) __state)
+            public static void Postfix(ENT_Player __instance, (bool positiveDamage, Vector3 direction) __state)
             {
-                if (__state.hasInfo && __instance.HasPerk("melvotec_tagteam_binding"))
+                if (__state.positiveDamage && __instance.HasPerk("melvotec_tagteam_binding"))
                 {
                     // Apply a buff not shown to the user, to replicate the effect on the player.
                     __instance.AddNewBuff(new BuffContainer()

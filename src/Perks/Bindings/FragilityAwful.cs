@@ -52,7 +52,7 @@ namespace MelvoTec.Perks.Bindings
                 // the icon stays unset.
                 if (combinedDatabase != null && combinedDatabase.perkAssets != null)
                 {
-                    Perk? reference = combinedDatabase.perkAssets.FirstOrDefault(p => p != null && p.id == "Perk_U_T3_Bulletproof");
+                    Perk reference = combinedDatabase.perkAssets.FirstOrDefault(p => p != null && p.id == "Perk_U_T3_Bulletproof");
                     if (reference != null)
                     {
                         perk.icon = reference.icon;

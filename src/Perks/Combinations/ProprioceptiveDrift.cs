@@ -14,7 +14,7 @@ namespace MelvoTec.Perks.Combinations
     /// </summary>
     public static class ProprioceptiveDrift
     {
-        private static ComboDefinition? instance;
+        private static ComboDefinition instance;
 
         /// <summary>
         /// Points at the most recently initialized dash module. While it is null, extra jumps keep

@@ -83,21 +83,20 @@ public static class DejaVu
     public class DejaVuFoodPatch
     {
         [HarmonyPrefix]
-        public static void Prefix(HandItem_Food __instance, out (Item, bool) __state)
+        public static void Prefix(HandItem_Food __instance, out (Item clone, bool shouldDuplicate) __state)
         {
             ENT_Player player = __instance.hand.GetPlayer();
-            bool shouldDuplicate = DejaVu.ShouldDuplicate(player);
+            bool shouldDuplicate = ShouldDuplicate(player);
             __state = (shouldDuplicate ? __instance.item.GetClone() : null, shouldDuplicate);
         }
 
         [HarmonyPostfix]
-        public static void Postfix(HandItem_Food __instance, System.ValueTuple<Item, bool> __state)
+        public static void Postfix(HandItem_Food __instance, (Item clone, bool shouldDuplicate) __state)
         {
-            if (!__state.Item2) return;
-            if (__state.Item1 == null) return;
+            if (!__state.shouldDuplicate) return;
+            if (__state.clone == null) return;
 
-            ENT_Player player = __instance.hand.GetPlayer();
-            Inventory.instance.AddItemToInventoryScreen(new Vector3(0f, 0f, 1f), __state.Item1);
+            Inventory.instance.AddItemToInventoryScreen(new Vector3(0f, 0f, 1f), __state.clone);
         }
     }
 
@@ -105,7 +104,7 @@ public static class DejaVu
     public class DejaVuBuffPatch
     {
         [HarmonyPrefix]
-        public static void Prefix(HandItem_Buff __instance, out (Item, bool) __state)
+        public static void Prefix(HandItem_Buff __instance, out (Item clone, bool shouldDuplicate) __state)
         {
             // Grubs never roll, matching the perk description.
             if (__instance is HandItem_Buff_Grub)
@@ -115,17 +114,17 @@ public static class DejaVu
             }
 
             ENT_Player player = __instance.hand.GetPlayer();
-            bool shouldDuplicate = DejaVu.ShouldDuplicate(player);
+            bool shouldDuplicate = ShouldDuplicate(player);
             __state = (shouldDuplicate ? __instance.item.GetClone() : null, shouldDuplicate);
         }
 
         [HarmonyPostfix]
-        public static void Postfix(HandItem_Buff __instance, System.ValueTuple<Item, bool> __state)
+        public static void Postfix(HandItem_Buff __instance, (Item clone, bool shouldDuplicate) __state)
         {
-            if (!__state.Item2) return;
-            if (__state.Item1 == null) return;
+            if (!__state.shouldDuplicate) return;
+            if (__state.clone == null) return;
 
-            Inventory.instance.AddItemToInventoryScreen(new Vector3(0f, 0f, 1f), __state.Item1);
+            Inventory.instance.AddItemToInventoryScreen(new Vector3(0f, 0f, 1f), __state.clone);
         }
     }
 
@@ -136,10 +135,10 @@ public static class DejaVu
         private static readonly FieldInfo QuickTimeField = AccessTools.Field(typeof(HandItem_BlinkEye), "quickTime");
 
         [HarmonyPrefix]
-        public static void Prefix(HandItem_BlinkEye __instance, out (Item, int, bool, bool, float, float) __state)
+        public static void Prefix(HandItem_BlinkEye __instance, out (Item clone, int usesLeft, bool shouldDuplicate, bool wasUsed, float holdTime, float quickTime) __state)
         {
             ENT_Player player = __instance.hand.GetPlayer();
-            bool shouldDuplicate = DejaVu.ShouldDuplicate(player);
+            bool shouldDuplicate = ShouldDuplicate(player);
 
             // If parsing fails, usesLeft stays 0 and the last-use check below fails, so nothing is
             // duplicated.
@@ -155,20 +154,20 @@ public static class DejaVu
         }
 
         [HarmonyPostfix]
-        public static void Postfix(HandItem_BlinkEye __instance, System.ValueTuple<Item, int, bool, bool, float, float> __state)
+        public static void Postfix(HandItem_BlinkEye __instance, (Item clone, int usesLeft, bool shouldDuplicate, bool wasUsed, float holdTime, float quickTime) __state)
         {
             // Needs a successful roll, and the eye must have been in use when StopUse began.
-            if (!__state.Item3 || !__state.Item4) return;
+            if (!__state.shouldDuplicate || !__state.wasUsed) return;
 
             // Sadly, due to the state of the eyes, it seems that we need to confine this to be dependent on effect time, because let's say they all got stolen.
-            if (__state.Item5 < 0.2f && __state.Item6 <= 0f) return;
+            if (__state.holdTime < 0.2f && __state.quickTime <= 0f) return;
 
             ENT_Player player = __instance.hand.GetPlayer();
             // Duplicates only on the final use of an eye that is crushed after that use, and never
             // with infinite ammo. The copy stands in for the crushed eye.
-            if (!(__state.Item2 == 1 && __instance.crushOnLastUse) || player.HasInfiniteAmmo()) return;
+            if (!(__state.usesLeft == 1 && __instance.crushOnLastUse) || player.HasInfiniteAmmo()) return;
 
-            Item item = __state.Item1;
+            Item item = __state.clone;
             // The clone was taken while it had 1 use left, so its uses are reset to 3.
             item.SetFirstDataStringsofType("uses", "3");
             Inventory.instance.AddItemToInventoryScreen(new Vector3(0f, 0f, 1f), item);
@@ -186,11 +185,11 @@ public static class DejaVu
             ENT_Player player = ENT_Player.GetPlayer();
             Perk perk = player?.GetPerk(PerkId);
             // Without a player or perk, the unscaled base chance is shown.
-            if (perk == null) return DejaVu.baseChance;
+            if (perk == null) return baseChance;
 
             // Total is current, non-projected.
             float multiplier = total ? perk.GetStackEvaluationMultiplier() : PerkDefinition.GetProjectedStackMultiplier(perk);
-            return Mathf.Clamp01(DejaVu.baseChance * multiplier);
+            return Mathf.Clamp01(baseChance * multiplier);
         }
     }
 }

@@ -33,7 +33,7 @@ public static class DoubleJumpOverridePatch
             {
                 // When some types fail to load, the ones that did load are kept, so one broken
                 // assembly does not stop the scan.
-                types = ex.Types.Where(type => type != null).Cast<Type>().ToArray();
+                types = ex.Types.Where(type => type != null).ToArray();
             }
 
             foreach (var type in types)

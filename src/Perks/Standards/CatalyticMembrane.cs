@@ -128,7 +128,6 @@ public static class CatalyticMembrane
         {
             if (instance == null || __instance == null) return;
             if (__instance.id != instance.Perk.id) return;
-            var field = typeof(Perk).GetField("player", BindingFlags.NonPublic | BindingFlags.Instance);
             var player = CL_GameManager.gMan?.localPlayer;
             if (player == null)
             {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System;
 using HarmonyLib;
 using UnityEngine;
@@ -277,8 +276,6 @@ namespace MelvoTec.Perks.Standards
                     if (instance == null || __instance == null) return;
 
                     if (__instance.id != instance.Perk.id) return;
-
-                    FieldInfo fi = typeof(Perk).GetField("player", BindingFlags.Instance | BindingFlags.NonPublic);
 
                     ENT_Player player = CL_GameManager.gMan?.localPlayer;
                     if (player == null)

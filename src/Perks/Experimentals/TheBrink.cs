@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine.Audio;
 using MelvoTec.Functions;
+using MelvoTec.Perks.Debuffs;
 
 namespace MelvoTec.Perks.Experimentals
 {
@@ -24,38 +25,38 @@ namespace MelvoTec.Perks.Experimentals
             // cached instance's id.
             if (instance != null) return instance;
 		    
-            Perk PerkScriptableObject = ScriptableObject.CreateInstance<Perk>();
+            Perk perk = ScriptableObject.CreateInstance<Perk>();
 
-            PerkScriptableObject.title = "The Brink";
-            PerkScriptableObject.id = "melvotec_thebrink_experimental";
-            PerkScriptableObject.description = "(+) Holding the drop key for each hand will slip into the Delta Periphery.\r\n(+) Exposure to peripheral energy may transfigure an existing item or grant a new item.\r\n<color=#ED4040>(-) Unprotected exposure will temporarily lower all your stats.</color>\r\n<color=#ED4040>(-) Overexposure may be <i>lethal.</i></color>";
-            PerkScriptableObject.flavorText = "Traversal between worlds is always painful the first time round. And the second, the third...";
-            PerkScriptableObject.perkType = Perk.PerkType.Limited;
-            PerkScriptableObject.canStack = true;
+            perk.title = "The Brink";
+            perk.id = "melvotec_thebrink_experimental";
+            perk.description = "(+) Holding the drop key for each hand will slip into the Delta Periphery.\r\n(+) Exposure to peripheral energy may transfigure an existing item or grant a new item.\r\n<color=#ED4040>(-) Unprotected exposure will temporarily lower all your stats.</color>\r\n<color=#ED4040>(-) Overexposure may be <i>lethal.</i></color>";
+            perk.flavorText = "Traversal between worlds is always painful the first time round. And the second, the third...";
+            perk.perkType = Perk.PerkType.Limited;
+            perk.canStack = true;
             // Stacking is enabled but capped at one.
-            PerkScriptableObject.stackMax = 1;
-            PerkScriptableObject.useBuff = false;
-            PerkScriptableObject.spawnInEndless = false;
+            perk.stackMax = 1;
+            perk.useBuff = false;
+            perk.spawnInEndless = false;
             
-            PerkDefinition.FetchVanillaPerkAssets(perkID: "Perk_U_TX_TeleporterMalfunction", perk: PerkScriptableObject);
+            PerkDefinition.FetchVanillaPerkAssets(perkID: "Perk_U_TX_TeleporterMalfunction", perk: perk);
 
 	        // The pool starts empty and is filled in Initialize. The cooldown is read from the
 	        // config once, when the definition is created.
-	        PerkModule_HoldDrop_TheBrink PerkModule = new()
+	        PerkModule_HoldDrop_TheBrink module = new()
             {
                 possibleItems = new List<WeightedItem>(),
                 holdTimeRequirement = 2f,
                 recoveryWait = NefariousPlugin.TheBrinkCooldown.Value
             };
 
-            PerkScriptableObject.modules = new() { PerkModule };
+            perk.modules = new() { module };
             
-            Debug.Log("[MelvoTec] [Brink] Create(): Module list count: " + $"{PerkModule.possibleItems.Count}");
-            Debug.Log($"[MelvoTec] [Brink] Created module instance: {PerkModule.GetHashCode()}");
+            Debug.Log("[MelvoTec] [Brink] Create(): Module list count: " + $"{module.possibleItems.Count}");
+            Debug.Log($"[MelvoTec] [Brink] Created module instance: {module.GetHashCode()}");
             
-            PerkScriptableObject.tags.Add("unstable-item");
+            perk.tags.Add("unstable-item");
             
-            instance = new(PerkScriptableObject);
+            instance = new(perk);
             
             return instance;
 	    }
@@ -137,7 +138,7 @@ namespace MelvoTec.Perks.Experimentals
             private static void Postfix(Perk __instance, ref bool __result)
             {
                 if (instance == null || __instance == null) return;
-                if (__instance.id != TheBrink.instance.Perk.id) return;
+                if (__instance.id != instance.Perk.id) return;
                 ENT_Player player = CL_GameManager.gMan?.localPlayer;
                 // With no local player the original result is kept.
                 if (player == null)
@@ -160,7 +161,7 @@ namespace MelvoTec.Perks.Experimentals
             [HarmonyPostfix]
             private static void Postfix(Perk __instance, ref bool __result)
             {
-                if (TheBrink.instance == null || __instance == null) return;
+                if (instance == null || __instance == null) return;
                 // This id list must match the one checked in TheBrinkGenPatch, or the block works
                 // in only one direction.
                 if (__instance.id != "Perk_AutotomousSkeleton" && __instance.id != "Perk_PartialAwakening" && __instance.id != "Perk_AutotomousSkeleton_Piton" && __instance.id != "Perk_AutotomousAwakening") return;
@@ -270,8 +271,8 @@ namespace MelvoTec.Perks.Experimentals
             /// The field initialiser calls PeripheralWhiplash.Create() each time a module is
             /// constructed.
             /// </summary>
-            Perk peripheralWhiplash = MelvoTec.Perks.Debuffs.PeripheralWhiplash.Create().Perk;
-            public List<TheBrink.WeightedItem> possibleItems = new List<TheBrink.WeightedItem>();
+            Perk peripheralWhiplash = PeripheralWhiplash.Create().Perk;
+            public List<WeightedItem> possibleItems = new List<WeightedItem>();
             public float holdTimeRequirement = 1f;
             public float recoveryWait = 1f;
             /// <summary>
@@ -465,8 +466,7 @@ namespace MelvoTec.Perks.Experimentals
                 float cooldown = recoveryWait > 0f ? 1f - (handRecovery / recoveryWait) : 1f;
                 cooldown = Mathf.Clamp01(cooldown);
                 
-                float fill = cooldown;
-                perk.SetBarValue(fill);
+                perk.SetBarValue(cooldown);
                 
                 bool anyHolding = holding[0] || holding[1];
 
@@ -717,7 +717,7 @@ namespace MelvoTec.Perks.Experimentals
 
                 string message = denyMessages[UnityEngine.Random.Range(0, denyMessages.Length)];
 
-                MelvoTec.Functions.NoticeFunction.ShowNotice("<shimmer s=0.1>" + message + "</shimmer>", 25, EntityColor, "Ticketing SDF GreyGlow", 280, 0.3f, 2f, 0.5f);
+                NoticeFunction.ShowNotice("<shimmer s=0.1>" + message + "</shimmer>", 25, EntityColor, "Ticketing SDF GreyGlow", 280, 0.3f, 2f, 0.5f);
             }
 
             private void ShowRandomAcceptNotice()
@@ -727,7 +727,7 @@ namespace MelvoTec.Perks.Experimentals
 
                 string message = acceptMessages[UnityEngine.Random.Range(0, acceptMessages.Length)];
 
-                MelvoTec.Functions.NoticeFunction.ShowNotice("<shimmer s=0.1>" + message + "</shimmer>", 25, EntityColor, "Ticketing SDF GreyGlow", 280, 0.3f, 2f, 0.5f);
+                NoticeFunction.ShowNotice("<shimmer s=0.1>" + message + "</shimmer>", 25, EntityColor, "Ticketing SDF GreyGlow", 280, 0.3f, 2f, 0.5f);
             }
             
             private static WeightedItem GetWeightedRandomItem(List<WeightedItem> possibleItems)
@@ -770,7 +770,7 @@ namespace MelvoTec.Perks.Experimentals
             private static void KillPlayer(ENT_Player player)
             {
                 Debug.Log($"[MelvoTec] [Brink] KILLING PLAYER IN 5 SECONDS");
-                MelvoTec.Functions.NoticeFunction.ShowNotice("<shimmer s=0.1><shake a=0.02><b>That probably wasn't a good idea...</b></shake></shimmer>", 24, EntityColor, "Ticketing SDF GreyGlow", 280, 0.3f, 3f, 0.5f);
+                NoticeFunction.ShowNotice("<shimmer s=0.1><shake a=0.02><b>That probably wasn't a good idea...</b></shake></shimmer>", 24, EntityColor, "Ticketing SDF GreyGlow", 280, 0.3f, 3f, 0.5f);
                 BuffContainer roided = new BuffContainer
                 {
                     id = "melvotec_periphery_overload_buff",
@@ -836,8 +836,8 @@ namespace MelvoTec.Perks.Experimentals
                 
                 // This tag is what the InitializeInHand patch looks for before halving buff
                 // durations.
-                if (!item.itemTags.Contains(MelvoTec.Perks.Experimentals.TheBrink.BRINK_TAG))
-                    item.itemTags.Add(MelvoTec.Perks.Experimentals.TheBrink.BRINK_TAG);
+                if (!item.itemTags.Contains(BRINK_TAG))
+                    item.itemTags.Add(BRINK_TAG);
                 
                 if (item.handItemAsset is HandItem_BlinkEye)
                 {
@@ -976,7 +976,7 @@ namespace MelvoTec.Perks.Experimentals
 
                 if (player == null) return;
 
-                GameObject particle = MelvoTec.Functions.UtilFunctions.SpawnParticle(holdParticlePath, player.transform.position, 5);
+                GameObject particle = UtilFunctions.SpawnParticle(holdParticlePath, player.transform.position, 5);
 
                 if (particle == null) return;
 

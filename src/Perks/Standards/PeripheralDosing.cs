@@ -86,7 +86,7 @@ public static class PeripheralDosing
     public static void PDosingBuff(ENT_Player player)
     {
         if (player == null) return;
-        var buff = new BuffContainer
+        var gravityBuff = new BuffContainer
         {
             id = "melvotec_peripheraldosing_gravity_buff",
             loseOverTime = true,
@@ -104,8 +104,8 @@ public static class PeripheralDosing
                 }
             }
         };
-        player.AddNewBuff(buff);
-        var buff2 = new BuffContainer
+        player.AddNewBuff(gravityBuff);
+        var overlayBuff = new BuffContainer
         {
             id = "melvotec_peripheraldosing_overlay_buff",
             loseOverTime = true,
@@ -125,7 +125,7 @@ public static class PeripheralDosing
                 }
             }
         };
-        player.AddNewBuff(buff2);
+        player.AddNewBuff(overlayBuff);
     }
     
     // Midair Double Jump

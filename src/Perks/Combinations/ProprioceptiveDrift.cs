@@ -233,12 +233,7 @@ namespace MelvoTec.Perks.Combinations
             public override bool ConsumeDoubleJump(out bool overrideForce)
             {
                 // Both the result and overrideForce come straight from the base implementation.
-                bool didJump = base.ConsumeDoubleJump(out overrideForce);
-
-                if (!didJump)
-                    return false;
-
-                return true;
+                return base.ConsumeDoubleJump(out overrideForce);
             }
         }
 

@@ -200,7 +200,7 @@ namespace MelvoTec.Perks.Standards
         /// </summary>
         private static int CalculateCompensation(List<ItemSnapshot> before, List<ItemSnapshot> after, int stacks)
         {
-            float percent = Dividends.GetDividendPercent(ENT_Player.GetPlayer().GetPerk("melvotec_dividends_perk"));
+            float percent = GetDividendPercent(ENT_Player.GetPlayer().GetPerk("melvotec_dividends_perk"));
 
             bool[] used = new bool[after.Count];
             int total = 0;
@@ -381,7 +381,7 @@ namespace MelvoTec.Perks.Standards
 
                 float multiplier = total
                     ? parentPerk.GetStackEvaluationMultiplier()
-                    : Perks.PerkDefinition.GetProjectedStackMultiplier(parentPerk); 
+                    : PerkDefinition.GetProjectedStackMultiplier(parentPerk); 
 
                 return baseChance * multiplier;
             }

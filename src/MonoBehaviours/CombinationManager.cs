@@ -74,12 +74,6 @@ public class CombinationManager : MonoBehaviour
                 continue;
             }
 
-            // Prevent one perk from filling both slots
-            if (firstPerk == secondPerk)
-            {
-                continue;
-            }
-
             Debug.Log(
                 "[MelvoTec] " +
                 $"[Combinations] Triggered: {combination.Perk.title}"

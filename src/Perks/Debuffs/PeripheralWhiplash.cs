@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Numerics;
-using Vector2 = UnityEngine.Vector2;
-using Vector3 = UnityEngine.Vector3;
 using MelvoTec.Perks;
 using UnityEngine;
 using MelvoTec.Perks.Modules;

@@ -123,7 +123,7 @@ public class CombinationManager : MonoBehaviour
             );
 
             Debug.Log(
-                $"[MelvoTec] " +
+                "[MelvoTec] " +
                 $"[Combinations] Awarded {combination.Perk.title}!"
             );
         }

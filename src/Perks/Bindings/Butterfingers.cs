@@ -80,7 +80,7 @@ namespace MelvoTec.Perks.Bindings
             Perk perk = ScriptableObject.CreateInstance<Perk>();
             {
                 perk.title = "Butterfingers";
-                perk.id = $"melvotec_butterfingers_binding";
+                perk.id = "melvotec_butterfingers_binding";
                 perk.description = "Taking damage has a {butterfingers_drop%}% chance to force you to drop whatever you're holding.\r\nExcludes the Hammer.";
                 perk.flavorText = "Butterfingers?";
                 perk.perkType = Perk.PerkType.binding;

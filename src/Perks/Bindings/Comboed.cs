@@ -25,7 +25,7 @@ namespace MelvoTec.Perks.Bindings
                 perk.title = "Comboed";
                 // The id does not follow the class name, and the damage patch checks this exact
                 // id.
-                perk.id = $"melvotec_tagteam_binding";
+                perk.id = "melvotec_tagteam_binding";
                 perk.description = "Taking damage will ruin your day.";
                 perk.flavorText = "Why'd you waste evasive on THAT?";
                 perk.perkType = Perk.PerkType.binding;

@@ -51,7 +51,7 @@ namespace MelvoTec.Perks.Bindings
             Perk perk = ScriptableObject.CreateInstance<Perk>();
             {
                 perk.title = "Osteoporosis";
-                perk.id = $"melvotec_fragility_binding";
+                perk.id = "melvotec_fragility_binding";
                 perk.description = "(-) Reduces maximum stamina by <color=#ED4040>{osteo_max%}%</color>.\r\n(-) Reduces stamina regeneration by <color=#ED4040>{osteo_regen%}%</color>.\r\n(-) Reduces stamina gained from other sources by <color=#ED4040>{osteo_gain%}%</color>.\r\n(-) Sprinting drains <color=#ED4040>{osteo_sprint}</color> stamina per second.";
                 perk.flavorText = "Get a grip.";
                 perk.perkType = Perk.PerkType.binding;

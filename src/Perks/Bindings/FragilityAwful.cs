@@ -23,7 +23,7 @@ namespace MelvoTec.Perks.Bindings
             Perk perk = ScriptableObject.CreateInstance<Perk>();
             {
                 perk.title = "Osteoporosis (Unnerfed)";
-                perk.id = $"melvotec_fragilityawful_binding";
+                perk.id = "melvotec_fragilityawful_binding";
                 perk.description = "Maximum stamina reduced. \r\nAll sources of stamina gain and regeneration are MASSIVELY reduced. \r\nSprinting consumes stamina.";
                 perk.flavorText = "Truly awful.";
                 perk.perkType = Perk.PerkType.binding;

@@ -86,7 +86,7 @@ namespace MelvoTec.Perks.Combinations
                 itemGiver.itemsToAdd.Add(handgun);
             } else
             {
-                Debug.LogError($"[MelvoTec] [AugmentedArmory] Pistol not found! Asset manager may not be initialized.");
+                Debug.LogError("[MelvoTec] [AugmentedArmory] Pistol not found! Asset manager may not be initialized.");
             }
             Debug.Log("[MelvoTec] [AugmentedArmory] Searching for item_10mm_ammo");
             Item_Object ammo = CL_AssetManager.GetItemObjectPrefab("item_10mm_ammo", "");
@@ -99,7 +99,7 @@ namespace MelvoTec.Perks.Combinations
                 itemGiver.itemsToAdd.Add(ammo);
             } else
             {
-                Debug.LogError($"[MelvoTec] [AugmentedArmory] Mags not found! Asset manager may not be initialized.");
+                Debug.LogError("[MelvoTec] [AugmentedArmory] Mags not found! Asset manager may not be initialized.");
             }
 
             newPerk.modules = new List<PerkModule>

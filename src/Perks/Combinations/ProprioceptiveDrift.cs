@@ -32,7 +32,7 @@ namespace MelvoTec.Perks.Combinations
             Perk perk = ScriptableObject.CreateInstance<Perk>();
             {
                 perk.title = "Proprioceptive Drift";
-                perk.id = $"melvotec_proprioceptivedrift_perk";
+                perk.id = "melvotec_proprioceptivedrift_perk";
                 perk.description = "(+) Replaces your double jumps with an omnidirectional dash towards the direction you are facing.\r\n(+) Dashes retain all momentum.\r\n(+) Grants a double jump.\r\n(-) -15% reach.";
                 perk.flavorText = "";
                 perk.perkType = Perk.PerkType.perk;

@@ -662,14 +662,14 @@ namespace MelvoTec.Perks.Experimentals
                 ENT_Player player = CL_GameManager.gMan?.localPlayer;
                 if (player == null)
                 {
-                    Debug.Log($"[MelvoTec] [PolarityShift] Can't find player");
+                    Debug.Log("[MelvoTec] [PolarityShift] Can't find player");
                     return;
                 }
 
                 // This perk is not offered while the player holds Perk_FractalImplant.
                 if (player.HasPerk("Perk_FractalImplant"))
                 {
-                    Debug.Log($"[MelvoTec] [PolarityShift] Fractal Implant detected. Preventing spawn.");
+                    Debug.Log("[MelvoTec] [PolarityShift] Fractal Implant detected. Preventing spawn.");
                     __result = false;
                     return;
                 }

@@ -769,7 +769,7 @@ namespace MelvoTec.Perks.Experimentals
 
             private static void KillPlayer(ENT_Player player)
             {
-                Debug.Log($"[MelvoTec] [Brink] KILLING PLAYER IN 5 SECONDS");
+                Debug.Log("[MelvoTec] [Brink] KILLING PLAYER IN 5 SECONDS");
                 NoticeFunction.ShowNotice("<shimmer s=0.1><shake a=0.02><b>That probably wasn't a good idea...</b></shake></shimmer>", 24, EntityColor, "Ticketing SDF GreyGlow", 280, 0.3f, 3f, 0.5f);
                 BuffContainer roided = new BuffContainer
                 {

@@ -106,7 +106,7 @@ namespace MelvoTec.Perks.Standards
                 // chance for this perk, for example 2 becomes 10.
                 if (player.HasPerk("Perk_MetabolicStasis"))
                 {
-                    Debug.Log($"[MelvoTec] [CachexicInstinct] Spawn rate boosted");
+                    Debug.Log("[MelvoTec] [CachexicInstinct] Spawn rate boosted");
                     __result *= 5f;
                 }
             }

@@ -17,10 +17,7 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
-}
 
-namespace TMPro
-{
     public static class TMP_Settings
     {
         public static TMP_FontAsset defaultFontAsset;

@@ -511,11 +511,7 @@ namespace MelvoTec.Perks.Combinations
                 // Re-resolves the player at most once per second, or every frame while it is null.
                 if (player == null || playerCheckTimer >= 1f)
                 {
-                    var resolvedPlayer = ENT_Player.GetPlayer();
-
-                    if (resolvedPlayer != player)
-                        player = resolvedPlayer;
-
+                    player = ENT_Player.GetPlayer();
                     playerCheckTimer = 0f;
                 }
 

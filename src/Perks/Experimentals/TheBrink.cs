@@ -506,7 +506,7 @@ namespace MelvoTec.Perks.Experimentals
 
                 // Holding only counts while the player is unlocked and the hand is empty.
                 // Otherwise the hold is cancelled and interaction is restored.
-                if (player.IsLocked() == false && hand.IsFree())
+                if (!player.IsLocked() && hand.IsFree())
                 {
                     if (dropButton.Pressed)
                     {

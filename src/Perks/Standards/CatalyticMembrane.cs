@@ -98,7 +98,7 @@ public static class CatalyticMembrane
             var target = dbase.perkAssets.FirstOrDefault(asset => asset != null && asset.id == owned.id);
             if (target == null) continue;
             // Perks already at their stackMax are dropped, so the added stack is never wasted.
-            if (!(owned.stackAmount < target.stackMax)) continue;
+            if (owned.stackAmount >= target.stackMax) continue;
                 
             list.Add((owned, target));
         }

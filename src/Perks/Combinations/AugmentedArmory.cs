@@ -136,14 +136,14 @@ namespace MelvoTec.Perks.Combinations
                         return float.NaN;
                 }
 
-                ENT_Player playerReference = ENT_Player.GetPlayer();
-                Perk ourReference = playerReference?.GetPerk($"{NefariousPlugin.ModTag}_rambo_perk");
+                ENT_Player player = ENT_Player.GetPlayer();
+                Perk perk = player?.GetPerk($"{NefariousPlugin.ModTag}_rambo_perk");
 
-                float stackMultiplier = ourReference == null
+                float stackMultiplier = perk == null
                     ? 1f
                     : total
-                        ? ourReference.GetStackEvaluationMultiplier() 
-                        : PerkDefinition.GetProjectedStackMultiplier(ourReference);
+                        ? perk.GetStackEvaluationMultiplier() 
+                        : PerkDefinition.GetProjectedStackMultiplier(perk);
 
                 switch (key)
                 {

@@ -101,8 +101,8 @@ namespace MelvoTec.Perks.Experimentals
             {
                 if (key == "pshift_jump")
                 {
-                    ENT_Player ply = ENT_Player.GetPlayer();
-                    Perk streamliningPerk = ply?.GetPerk("melvotec_streamlining_perk");
+                    ENT_Player player = ENT_Player.GetPlayer();
+                    Perk streamliningPerk = player?.GetPerk("melvotec_streamlining_perk");
                     // The total uses the current stack multiplier. Otherwise the projected one is
                     // shown.
                     float streamliningMultiplier = streamliningPerk == null
